@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using Microsoft.Win32;
-using System.Runtime.CompilerServices;
 
 namespace emanual
 {
